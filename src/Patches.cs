@@ -17,7 +17,7 @@ namespace CyveNix
                     return;
                 __instance.m_connectionFailedError.text = __instance.m_connectionFailedError.text +
                     "\n\n<color=orange>CyveNix: the server runs " + Plugin.s_serverVersion +
-                    ", you have 0.7.0. Update the mod (Gale sync / Thunderstore) and try again.</color>";
+                    ", you have " + Plugin.ModVersion + ". Update the mod (Gale sync / Thunderstore) and try again.</color>";
             }
             catch (Exception e) { Plugin.Warn("connect error text: " + e.Message); }
         }

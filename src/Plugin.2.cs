@@ -117,7 +117,7 @@ namespace CyveNix
                 status += cd > 0 ? " You can drop one again in " + Rules.Duration(cd) + "."
                     : " You can drop one now (then wait a week).";
             }
-            string road = Plugin.Portals.Status();
+            string road = Portals.Status();
             if (road != null) status += " " + road + ".";
             GUILayout.Label(status, s_small);
 
