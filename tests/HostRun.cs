@@ -10,6 +10,9 @@ namespace CyveNix.Tests
     public sealed class HostRun : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "cyvenix-" + Guid.NewGuid().ToString("N"));
+        // Each run listens on its own port, so tests may run side by side.
+        static int s_port = 20000 + Environment.ProcessId % 20000;
+        public readonly int Port = System.Threading.Interlocked.Increment(ref s_port);
         readonly StringBuilder m_out = new StringBuilder();
         Process m_proc;
 
@@ -27,6 +30,7 @@ namespace CyveNix.Tests
             psi.ArgumentList.Add("-root");
             psi.ArgumentList.Add(Root);
             foreach (string a in args) psi.ArgumentList.Add(a);
+            if (Array.IndexOf(args, "-port") < 0 && Array.IndexOf(args, "-connect") < 0) { psi.ArgumentList.Add("-port"); psi.ArgumentList.Add(Port.ToString()); }
             m_proc = Process.Start(psi);
             m_proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_out) m_out.AppendLine(e.Data); };
             m_proc.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_out) m_out.AppendLine(e.Data); };
