@@ -16,7 +16,7 @@ namespace CyveNix.Tests
         readonly StringBuilder m_out = new StringBuilder();
         Process m_proc;
 
-        static string HostDll()
+        internal static string HostDll()
         {
             string dir = AppContext.BaseDirectory;
             string cfg = dir.Contains("Release") ? "Release" : "Debug";

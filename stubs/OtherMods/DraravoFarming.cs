@@ -11,6 +11,15 @@ namespace DraravoFarming
         public static readonly List<Vector3> GrowLamps = new List<Vector3>();
         public static float LampRange = 8f;
 
+        // A grow lamp where the player stands, as the console command "growlamp".
+        private void Awake()
+        {
+            new Terminal.ConsoleCommand("growlamp", "a grow lamp where you stand", args =>
+            {
+                if (Player.m_localPlayer != null) GrowLamps.Add(Player.m_localPlayer.transform.position);
+            });
+        }
+
         public static bool InGreenhouse(Vector3 pos)
         {
             foreach (Vector3 lamp in GrowLamps)

@@ -12,6 +12,18 @@ namespace Recycle_N_Reclaim
     {
         internal static readonly ManualLogSource Log = new ManualLogSource("Recycle_N_Reclaim");
 
+        // The inventory's recycle button, as the console command "recycle <item>".
+        private void Awake()
+        {
+            new Terminal.ConsoleCommand("recycle", "[item] recycles that item of your inventory", args =>
+            {
+                ItemDrop.ItemData item = Player.m_localPlayer == null || args.Length < 2 ? null
+                    : Player.m_localPlayer.GetInventory().GetAllItems().Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == args[1]);
+                if (item == null) args.Context.AddString("No " + (args.Length > 1 ? args[1] : "item") + " in the inventory");
+                else GamePatches.Utils.InventoryRecycleItem(item);
+            });
+        }
+
         // The container's recycle button: recycles every item in it, returns how many were recycled.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int ContainerRecyclingTriggered(List<ItemDrop.ItemData> items)

@@ -69,6 +69,39 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
         });
+        CraftCommands.Register();
+        WorldCommands.Register();
+        // The local player's actions, through the game's own methods (skill mods' skills by the name's hash).
+        new ConsoleCommand("raiseskill", "<skill> [factor] - Skills.RaiseSkill on the local player", args =>
+        {
+            Skills.SkillType t = Enum.TryParse(args[1], out Skills.SkillType s) ? s : (Skills.SkillType)args[1].GetStableHashCode();
+            Player.m_localPlayer.GetSkills().RaiseSkill(t, args.Length > 2 ? float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) : 1f);
+            args.Context.AddString(args[1] + " level " + Player.m_localPlayer.GetSkills().GetSkillLevel(t));
+        });
+        new ConsoleCommand("eat", "<item> - Player.EatFood, then the food's time left", args =>
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(args[1]).GetComponent<ItemDrop>().m_itemData;
+            bool ate = Player.m_localPlayer.EatFood(item);
+            Player.Food f = Player.m_localPlayer.GetFoods().Find(x => x.m_item == item);
+            args.Context.AddString("eat " + args[1] + ": " + ate + ", time " + (f != null ? f.m_time : 0f).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+        });
+        new ConsoleCommand("playerstats", "the local player's stats from the game's methods (stamina and damage of 100)", args =>
+        {
+            Player p = Player.m_localPlayer;
+            SEMan se = p.GetSEMan();
+            float attack = 100f, block = 100f, swim = 100f, fall = 100f, speed = 1f, hr = 1f, sr = 1f, er = 1f;
+            se.ModifyAttackStaminaUsage(100f, ref attack);
+            se.ModifyBlockStaminaUsage(100f, ref block);
+            se.ModifySwimStaminaUsage(100f, ref swim);
+            se.ModifyFallDamage(100f, ref fall);
+            se.ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+            se.ModifyHealthRegen(ref hr);
+            se.ModifyStaminaRegen(ref sr);
+            se.ModifyEitrRegen(ref er);
+            args.Context.AddString(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "run {0:0.###} armor {1:0.###} attack {2:0.###} block {3:0.###} swim {4:0.###} fall {5:0.###} speed {6:0.###} health regen {7:0.###} stamina regen {8:0.###} eitr regen {9:0.###}",
+                p.GetRunSpeedFactor(), p.GetBodyArmor(), attack, block, swim, fall, speed, hr, sr, er));
+        });
     }
 
     // The first word names the command, with or without a leading '/'.
@@ -239,7 +272,7 @@ public class Hud : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetupPieceInfo(Piece piece)
+    internal void SetupPieceInfo(Piece piece)
     {
         if (piece == null) { m_pieceDescription.text = ""; return; }
         m_pieceDescription.text = Localization.instance.Localize(piece.m_description) + InventoryGui.Needs(piece.m_resources, Player.m_localPlayer);

@@ -29,6 +29,7 @@ public class ItemDrop : MonoBehaviour
             if (s.m_food > 0f || s.m_foodStamina > 0f || s.m_foodEitr > 0f)
                 text += "\nHealth: " + s.m_food + "  Stamina: " + s.m_foodStamina + "  Eitr: " + s.m_foodEitr + "  Duration: " + s.m_foodBurnTime + "s";
             if (s.m_armor > 0f) text += "\nArmor: " + (s.m_armor + (qualityLevel - 1) * s.m_armorPerLevel);
+            if (s.m_damages.GetTotalDamage() > 0f) text += "\nDamage: " + (s.m_damages.GetTotalDamage() + (qualityLevel - 1) * s.m_damagesPerLevel.GetTotalDamage());
             if (!s.m_teleportable) text += "\nCannot be teleported";
             return text + "\nWeight: " + s.m_weight * (stackOverride >= 0 ? stackOverride : item.m_stack);
         }
@@ -122,7 +123,7 @@ public class ObjectDB : MonoBehaviour
         UpdateRegisters();
     }
 
-    private void UpdateRegisters()
+    internal void UpdateRegisters()
     {
         m_itemByHash.Clear();
         foreach (GameObject go in m_items)

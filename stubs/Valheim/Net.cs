@@ -550,7 +550,7 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Remove(peer);
         if (m_isServer && !peer.m_characterID.IsNone()) ZDOMan.instance.DestroyZDO(peer.m_characterID);
-        System.Console.Out.WriteLine("ZNet: " + (peer.m_playerName.Length > 0 ? peer.m_playerName : "peer") + " disconnected");
+        System.Console.Out.WriteLine("ZNet: " + (peer.m_playerName.Length > 0 ? peer.m_playerName : m_isServer ? "a peer" : "the server") + " disconnected");
     }
 
     public void Disconnect(ZNetPeer peer)
