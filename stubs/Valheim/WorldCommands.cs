@@ -1,5 +1,5 @@
 // Stand-in console commands for the host: creatures and the world around the local player
-// (spawn, tame, give, setkey, goto, die) and an item's tooltip as hovering it shows it.
+// (spawn, tame, setkey, goto, die) and an item's tooltip as hovering it shows it.
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
@@ -30,12 +30,6 @@ internal static class WorldCommands
                     c.SetTamed(true);
                     args.Context.AddString("Tamed " + Utils.GetPrefabName(c.gameObject) + ", level " + c.GetLevel());
                 }
-        }, true);
-        new Terminal.ConsoleCommand("give", "[item] [amount] puts items in your inventory", args =>
-        {
-            GameObject item = args.Length > 1 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(args[1]) : null;
-            if (item == null || Player.m_localPlayer == null) { args.Context.AddString("No such item"); return; }
-            Player.m_localPlayer.GetInventory().AddItem(item, args.Length > 2 ? int.Parse(args[2], CultureInfo.InvariantCulture) : 1);
         }, true);
         new Terminal.ConsoleCommand("setkey", "[key] sets a global key", args => { ZoneSystem.instance.SetGlobalKey(args[1]); args.Context.AddString("Setting global key " + args[1]); }, true);
         new Terminal.ConsoleCommand("goto", "[x] [z] moves you there", args =>
