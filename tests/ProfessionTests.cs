@@ -150,6 +150,8 @@ namespace CyveNix.Tests
             Api.Changed += () => changed++;
             Api.RegisterLadder("chef", "PerkMod", "Grow more.", new Api.Perk(30, "Green thumb", "double crops"), new Api.Perk(10, "Seeds", "seeds back"));
             Content.AddAction("cook", 10, "Bless the field", () => { ran = true; return null; });
+            StatusEffect blessed = UnityEngine.ScriptableObject.CreateInstance<StatusEffect>();
+            Content.AddStatusEffect(blessed);
             try
             {
                 GameMain.Boot(UnityEngine.Engine.Args);
@@ -180,6 +182,10 @@ namespace CyveNix.Tests
                 UnityEngine.Engine.Click("Bless the field");
                 Frames(1);
                 Assert.True(ran);
+                Assert.Contains(blessed, ObjectDB.instance.m_StatusEffects);
+                Assert.False(Content.UsedToday("bless"));
+                Content.MarkUsedToday("bless");
+                Assert.True(Content.UsedToday("bless"));
 
                 System.Reflection.Assembly mods = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "OtherMods");
                 object members = mods.GetType("Groups.API").GetField("Members").GetValue(null);
