@@ -32,8 +32,7 @@ namespace CyveNix.Tests
         {
             using (HostRun host = new HostRun())
             {
-                Directory.CreateDirectory(Path.Combine(host.Root, "BepInEx/config"));
-                File.WriteAllText(Path.Combine(host.Root, "BepInEx/config/fentetor.draravo.professions.cfg"),
+                host.Settings(
                     "[Tier Gates]\nOverrides = VP_TannerRack=Building:10\n\n[Builder Hammers]\nExtraTools = Cultivator\n");
                 host.Start().Type("devcommands", "pieces Hammer", "use forge", "give Copper 5", "give Wood 5", "craft Cultivator");
                 string log = host.WaitFor("Recipe: Cultivator");

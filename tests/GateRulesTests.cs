@@ -14,8 +14,7 @@ namespace CyveNix.Tests
         {
             using (HostRun host = new HostRun())
             {
-                Directory.CreateDirectory(Path.Combine(host.Root, "BepInEx/config"));
-                File.WriteAllText(Path.Combine(host.Root, "BepInEx/config/fentetor.draravo.professions.cfg"),
+                host.Settings(
                     "[Tier Gates]\nTierLevels = 20,30,40,50,60,70\nExtraMaterialTiers = 0:Iron|3:Thistle\nSailStations = forge\nStationRules = piece_work*=Building:30;forge=Cooking:5\n");
                 host.Start().Type("devcommands", "clone AxeBronze ThistleAxe Thistle:1 piece_workbench", "craft ThistleAxe",
                     "clone Copper Alloy Silver:1 forge", "clone AxeBronze AlloyAxe Alloy:1 piece_workbench", "craft AlloyAxe",

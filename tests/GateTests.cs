@@ -7,12 +7,11 @@ namespace CyveNix.Tests
     // stand-in's "clone" cheat (a copy added after boot, as another mod adds it).
     public class GateTests
     {
-        const string Cfg = "BepInEx/config/fentetor.draravo.professions.cfg";
 
         // Writes one setting into the saved file; the plugin reads the file again when it changes.
         static void Set(HostRun host, string key, string value)
         {
-            string path = Path.Combine(host.Root, Cfg);
+            string path = Path.Combine(host.Root, HostRun.Cfg);
             string[] lines = File.ReadAllLines(path);
             for (int i = 0; i < lines.Length; i++)
                 if (lines[i].StartsWith(key + " = ")) lines[i] = key + " = " + value;

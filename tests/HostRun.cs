@@ -39,6 +39,16 @@ namespace CyveNix.Tests
             return this;
         }
 
+        public const string Cfg = "BepInEx/config/fentetor.draravo.professions.cfg";
+
+        // Writes the settings file before the start, as a user edits it.
+        public HostRun Settings(string text)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "BepInEx/config"));
+            System.IO.File.WriteAllText(Path.Combine(Root, Cfg), text);
+            return this;
+        }
+
         public HostRun Type(params string[] lines)
         {
             foreach (string l in lines) m_proc.StandardInput.WriteLine(l);

@@ -9,14 +9,11 @@ namespace CyveNix.Tests
     // A dedicated server and its clients, each a host process on loopback.
     public class NetworkTests
     {
-        const string Cfg = "BepInEx/config/fentetor.draravo.professions.cfg";
 
         // A dedicated server with these settings and admin list, listening.
         static HostRun Server(string settings = "", string admins = "")
         {
-            HostRun s = new HostRun();
-            Directory.CreateDirectory(Path.Combine(s.Root, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(s.Root, Cfg), settings);
+            HostRun s = new HostRun().Settings(settings);
             File.WriteAllText(Path.Combine(s.Root, "adminlist.txt"), admins);
             s.Start("-server").WaitFor("listening on");
             return s;
@@ -103,7 +100,7 @@ namespace CyveNix.Tests
             using (HostRun server = Server("[Recycle N Reclaim]\nMaxDistanceFromCentre = 1234\n[Professions]\nUiScale = 2\n"))
             using (HostRun ada = Client(server, "Ada"))
             {
-                string path = Path.Combine(ada.Root, Cfg);
+                string path = Path.Combine(ada.Root, HostRun.Cfg);
                 Func<string> cfg = () => { try { return File.ReadAllText(path); } catch (IOException) { return ""; } };
                 Assert.True(Until(() => cfg().Contains("MaxDistanceFromCentre = 1234")), ada.Output);
                 Assert.Contains("UiScale = 1", cfg());

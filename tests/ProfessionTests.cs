@@ -8,15 +8,8 @@ namespace CyveNix.Tests
     // Jobs 2, 3, 6 and 9 through the example host, as a player runs them.
     public class ProfessionTests
     {
-        const string Cfg = "BepInEx/config/fentetor.draravo.professions.cfg";
 
-        static HostRun WithSettings(string professions)
-        {
-            HostRun host = new HostRun();
-            Directory.CreateDirectory(Path.Combine(host.Root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(host.Root, Cfg), "[Professions]\n" + professions);
-            return host.Start();
-        }
+        static HostRun WithSettings(string professions) { return new HostRun().Settings("[Professions]\n" + professions).Start(); }
 
         static int Count(string text, string part) { return Regex.Matches(text, Regex.Escape(part)).Count; }
 

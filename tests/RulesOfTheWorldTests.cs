@@ -8,15 +8,8 @@ namespace CyveNix.Tests
     // guard and recycling, each with the settings written before the start as a user writes them.
     public class RulesOfTheWorldTests
     {
-        const string Cfg = "BepInEx/config/fentetor.draravo.professions.cfg";
 
-        static HostRun Start(string cfg, params string[] args)
-        {
-            HostRun host = new HostRun();
-            Directory.CreateDirectory(Path.Combine(host.Root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(host.Root, Cfg), cfg);
-            return host.Start(args);
-        }
+        static HostRun Start(string cfg, params string[] args) { return new HostRun().Settings(cfg).Start(args); }
 
         static int Count(string text, string what) { return Regex.Matches(text, Regex.Escape(what)).Count; }
 
@@ -31,7 +24,7 @@ namespace CyveNix.Tests
                 string before = host.WaitFor("Damage: 22");
                 Assert.Contains("Damage: 35", before);   // 70 x 0.5, not x 1.5
                 Assert.Contains("Armor: 16", before);
-                string path = Path.Combine(host.Root, Cfg);
+                string path = Path.Combine(host.Root, HostRun.Cfg);
                 File.WriteAllText(path, File.ReadAllText(path).Replace("Overrides = ArmorBronzeChest:2, Staff*:1.5, StaffFireball:0.5", "Overrides = "));
                 host.WaitFor("(config reloaded)");
                 host.Type("tooltip StaffFireball", "tooltip ArmorBronzeChest");
