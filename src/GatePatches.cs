@@ -53,7 +53,7 @@ namespace CyveNix
                 Plugin.Gate g = Plugin.StationRule(Utils.GetPrefabName(p.gameObject));
                 if (g == null || Plugin.Allowed(g)) return true;
                 __instance.Message(MessageHud.MessageType.Center,
-                    "Only a " + Rules.Title(g.Prof) + " of level " + g.Level + " can use this.");
+                    "Only a " + g.Who + " of level " + g.Level + " can use this.");
                 return false;
             }
             catch { return true; }

@@ -235,7 +235,6 @@ namespace CyveNix
         {
             if (g == null || !GatesEnabled) return true;
             if (Player.m_localPlayer == null && ZNet.instance != null && ZNet.instance.IsServer()) return true;
-            if (AdminBypass()) return true;
             foreach (string prof in g.AnyOf ?? new[] { g.Prof })
             {
                 if (prof != null && HasProf(prof) && Mathf.FloorToInt(LocalLevel(prof)) >= g.Level) return true;

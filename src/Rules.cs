@@ -242,7 +242,7 @@ namespace CyveNix
             a["sailing"] = "Sailing"; a["sail"] = "Sailing"; a["sailor"] = "Sailing";
             a["building"] = "Building"; a["builder"] = "Building"; a["build"] = "Building";
             a["exploration"] = "Exploration"; a["explorer"] = "Exploration"; a["explore"] = "Exploration"; a["scout"] = "Exploration";
-            a["jewelcrafting"] = "Jewelcrafting"; a["jeweler"] = "Jewelcrafting"; a["jeweller"] = "Jewelcrafting"; a["jewel"] = "Jewelcrafting"; a["gems"] = "Jewelcrafting"; a["mystic"] = "Jewelcrafting"; a["mysticcrafting"] = "Jewelcrafting"; a["mystic crafting"] = "Jewelcrafting"; a["mystic_crafting"] = "Jewelcrafting"; a["wizardry"] = "Jewelcrafting";
+            a["jewelcrafting"] = "Jewelcrafting"; a["alchemist"] = "Jewelcrafting"; a["jeweler"] = "Jewelcrafting"; a["jeweller"] = "Jewelcrafting"; a["jewel"] = "Jewelcrafting"; a["gems"] = "Jewelcrafting"; a["mystic"] = "Jewelcrafting"; a["mysticcrafting"] = "Jewelcrafting"; a["mystic crafting"] = "Jewelcrafting"; a["mystic_crafting"] = "Jewelcrafting"; a["wizardry"] = "Jewelcrafting";
             a["fishing"] = "Fishing"; a["fish"] = "Fishing"; a["angler"] = "Fishing"; a["angling"] = "Fishing"; a["fisher"] = "Fishing"; a["fisherman"] = "Fishing";
             a["lumberjacking"] = "Lumberjacking"; a["lumberjack"] = "Lumberjacking"; a["woodcutting"] = "Lumberjacking"; a["wood"] = "Lumberjacking";
             s_alias = a;

@@ -8,14 +8,15 @@ namespace CyveNix.Tests
     {
         // Six tier levels get 10 in front and 85 behind; ExtraMaterialTiers raises a material but never
         // lowers a built-in one; an unlisted material takes the tier of its recipe; a sail station makes
-        // its modded recipes the Sailor's; a station rule matches the whole name with '*'.
+        // its modded recipes the Sailor's; a station rule matches the whole name with '*'; every
+        // profession allowed (MaxProfessions 12) still leaves each gate in force.
         [Fact]
         public void TiersOverridesAndStationRules()
         {
             using (HostRun host = new HostRun())
             {
                 host.Settings(
-                    "[Tier Gates]\nTierLevels = 20,30,40,50,60,70\nExtraMaterialTiers = 0:Iron|3:Thistle\nSailStations = forge\nStationRules = piece_work*=Building:30;forge=Cooking:5\n");
+                    "[Tier Gates]\nTierLevels = 20,30,40,50,60,70\nExtraMaterialTiers = 0:Iron|3:Thistle\nSailStations = forge\nStationRules = piece_work*=Building:30;forge=Cooking:5\n[Professions]\nMaxProfessions = 12\n");
                 host.Start().Type("devcommands", "clone AxeBronze ThistleAxe Thistle:1 piece_workbench", "craft ThistleAxe",
                     "clone Copper Alloy Silver:1 forge", "clone AxeBronze AlloyAxe Alloy:1 piece_workbench", "craft AlloyAxe",
                     "clone AxeBronze IronSpear Iron:1 forge", "craft IronSpear", "use piece_workbench", "use forge", "use piece_cauldron");

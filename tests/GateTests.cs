@@ -39,7 +39,7 @@ namespace CyveNix.Tests
                 Assert.Contains("Needs the Weaponsmith at level 35 (Swamp tier).</color>\nNot your profession: it stops at 20.", log);
                 Assert.Contains("Needs the Builder at level 65 (Mistlands tier).", log);
                 Assert.Contains("Needs the Sailor at level 35 (Swamp tier).", log);
-                Assert.Contains("Only a Miner of level 10 can use this.", log);
+                Assert.Contains("Only a Miner / Lumberjack / Farmer / Angler of level 10 can use this.", log);
                 Assert.Contains("Using Supply bench", log);
                 Assert.Contains("Crafted Copper Flux", log);
                 Assert.Contains("Needs the Weaponsmith at level 20 (Swamp tier).", log);
@@ -80,25 +80,26 @@ namespace CyveNix.Tests
             }
         }
 
-        // Jobs 15, 17 and 18, settings applied live: removed recipes, bait amount, supply materials.
+        // Jobs 15-18, settings applied live: removed recipes, bait amount, supply materials, build menu names.
         [Fact]
         public void SettingsFileChangesApplyLive()
         {
             using (HostRun host = new HostRun().Start())
             {
-                host.Type("devcommands", "clone AxeBronze IronAxe Iron:10,Wood:2 forge", "wait 5");
-                host.WaitFor("Cloned");
+                host.Type("devcommands", "clone AxeBronze IronAxe Iron:10,Wood:2 forge", "pieces Hammer", "wait 5");
+                host.WaitFor("piece Karve");
                 Set(host, "RemovedRecipes", "Hoe");
                 Set(host, "Amount", "5");
                 Set(host, "PerCraft", "2");
-                host.Type("wait 150", "use piece_workbench", "give Wood 5", "give Stone 2", "craft Hoe", "craft IronAxe");
-                string log = host.WaitFor("Recipe: Bronze axe.");
-                host.Quit();
+                Set(host, "Names", "woodwall=Plank Wall");
+                host.Type("wait 150", "use piece_workbench", "give Wood 5", "give Stone 2", "craft Hoe", "craft IronAxe", "pieces Hammer");
+                string log = host.Quit();
                 Assert.Contains("bait: DraravoBaitMeadows hooks Fish1 at 50%.", log);
                 Assert.Contains("removed recipes: 1 switched off (Hoe).", log);
                 Assert.Contains("bait: 2 recipes set to 5 per craft.", log);
                 Assert.Contains("supply: tier materials needed by 1 modded recipes", log);
                 Assert.Contains("Bog Iron Flux 0/2", log);
+                Assert.Contains("piece woodwall 'Plank Wall'", log);   // a SettingChanged-only listener hears the file
             }
         }
 

@@ -102,17 +102,22 @@ namespace CyveNix.Tests
         }
 
         // Job 24: with Recycle N Reclaim and Blacksmithing present, gear made of a material that
-        // can't pass a portal is refused, other gear recycles, and nothing recycles far out.
+        // can't pass a portal is refused, other gear recycles into a full bag (what fits goes in,
+        // the rest to the ground, Blacksmithing's postfix spared the null), and nothing recycles far out.
         [Fact]
         public void RecyclingKeepsItsRules()
         {
             using (HostRun host = Start("", "-othermods"))
             {
-                host.Type("devcommands", "give AxeBronze 1", "recycle AxeBronze", "give Hammer", "recycle Hammer", "goto 3000 2000", "recycle Hammer");
+                host.Type("devcommands", "give AxeBronze 1", "recycle AxeBronze", "give Stone 1450", "give Wood 1", "give Hammer", "recycle Hammer",
+                    "craft Hammer", "give Hammer", "goto 3000 2000", "recycle Hammer");
                 string log = host.Quit();
                 Assert.Contains("Blacksmithing AddItem null guard hooked", log);
                 Assert.Contains("Cannot recycle Bronze axe: Made with Bronze, which cannot pass a portal", log);
                 Assert.Equal(1, Count(log, "Recycled Hammer into Wood x3, Stone x2"));
+                Assert.Contains("No room for Stone x2: dropped on the ground.", log);
+                Assert.Contains("Wood 4/3\nStone 1450/2", log.Replace("\r", ""));
+                Assert.DoesNotContain("Exception", log);
                 Assert.Contains("Recycling only works within 3500 m of the world centre.", log);
             }
         }

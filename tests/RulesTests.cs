@@ -18,6 +18,7 @@ namespace CyveNix.Tests
             Assert.Null(Rules.Normalize("tailor"));
             Assert.StartsWith("Unknown profession. Choose from: Blacksmithing, Building, Cooking, Exploration, Farming, Fishing, Alchemist,", Rules.CanPick(With(), Rules.Normalize("tailor"), 2));
             Assert.Equal("Jewelcrafting", Rules.Normalize(" Mystic Crafting "));
+            Assert.Equal("Jewelcrafting", Rules.Normalize("Alchemist"));   // the title the window shows
         }
 
         [Fact]

@@ -125,7 +125,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        // Sets the value without raising events or saving (file loads).
+        // Sets the value without raising events or saving (a saved value met at Bind).
         internal abstract void Load(string value);
     }
 
@@ -245,7 +245,8 @@ namespace BepInEx.Configuration
                 var def = new ConfigDefinition(section, line.Substring(0, eq).Trim());
                 string value = line.Substring(eq + 1).Trim();
                 ConfigEntryBase entry;
-                if (_entries.TryGetValue(def, out entry)) entry.Load(value);
+                // A bound entry takes the value as a set does: its SettingChanged is raised when it changes.
+                if (_entries.TryGetValue(def, out entry)) entry.SetSerializedValue(value);
                 else _orphans[def] = value;
             }
             ConfigReloaded?.Invoke(this, EventArgs.Empty);

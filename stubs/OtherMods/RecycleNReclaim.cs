@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using Recycle_N_Reclaim.GamePatches.Recycling;
+using UnityEngine;
 
 namespace Recycle_N_Reclaim
 {
@@ -40,7 +41,8 @@ namespace Recycle_N_Reclaim.GamePatches
 {
     public static class Utils
     {
-        // Analyses the item and, when nothing stands in the way, recycles it (logs what it yields).
+        // Analyses the item and, when nothing stands in the way, recycles it: the materials go into
+        // the local player's inventory (what doesn't fit is dropped at their feet), then the item goes.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool InventoryRecycleItem(ItemDrop.ItemData item)
         {
@@ -52,7 +54,16 @@ namespace Recycle_N_Reclaim.GamePatches
                 return false;
             }
             var parts = new List<string>();
-            foreach (KeyValuePair<string, int> y in ctx.Yield) parts.Add(y.Key + " x" + y.Value);
+            Player player = Player.m_localPlayer;
+            foreach (KeyValuePair<string, int> y in ctx.Yield)
+            {
+                parts.Add(y.Key + " x" + y.Value);
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(y.Key);
+                if (player == null || player.GetInventory().AddItem(prefab, y.Value) != null) continue;
+                Object.Instantiate(prefab, player.transform.position, Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = y.Value;
+                Recycle_N_ReclaimPlugin.Log.LogMessage("No room for " + y.Key + " x" + y.Value + ": dropped on the ground.");
+            }
+            if (player != null) player.GetInventory().RemoveItem(item);
             Recycle_N_ReclaimPlugin.Log.LogMessage("Recycled " + Localization.instance.Localize(item.m_shared.m_name) + " into " + string.Join(", ", parts));
             return true;
         }

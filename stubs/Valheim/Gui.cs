@@ -120,7 +120,9 @@ public class Terminal : MonoBehaviour
             AddString("Cheats are off: devcommands");
             return;
         }
-        cmd.RunAction(args);
+        // As in the game, a command that throws is logged and the game goes on.
+        try { cmd.RunAction(args); }
+        catch (Exception e) { Debug.LogException(e); }
     }
 
     public void AddString(string text)

@@ -143,37 +143,60 @@ public class ObjectDB : MonoBehaviour
     }
 }
 
-// One stack per item name; the name is the shared data's m_name, as the game counts items.
+// The player's bag: 8 x 4 slots, a stack holds up to the item's m_maxStackSize; items are told
+// apart by the shared data's m_name, as the game counts them.
 public class Inventory
 {
+    private const int Slots = 8 * 4;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
 
+    // Fills the item's stacks, then free slots; null, and nothing added, when the amount doesn't fit.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
-        ItemDrop drop = prefab.GetComponent<ItemDrop>();
-        ItemDrop.ItemData have = m_inventory.Find(i => i.m_shared.m_name == drop.m_itemData.m_shared.m_name);
-        if (have == null)
+        ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+        int max = Mathf.Max(1, shared.m_maxStackSize);
+        List<ItemDrop.ItemData> stacks = m_inventory.FindAll(i => i.m_shared.m_name == shared.m_name);
+        int room = (Slots - m_inventory.Count) * max;
+        foreach (ItemDrop.ItemData i in stacks) room += Mathf.Max(0, max - i.m_stack);
+        if (amount <= 0 || amount > room) return null;
+        ItemDrop.ItemData have = null;
+        foreach (ItemDrop.ItemData i in stacks)
         {
-            have = new ItemDrop.ItemData { m_shared = drop.m_itemData.m_shared, m_dropPrefab = prefab, m_stack = 0 };
+            int n = Mathf.Min(amount, max - i.m_stack);
+            if (n <= 0) continue;
+            i.m_stack += n;
+            amount -= n;
+            have = i;
+        }
+        for (; amount > 0; amount -= have.m_stack)
+        {
+            have = new ItemDrop.ItemData { m_shared = shared, m_dropPrefab = prefab, m_stack = Mathf.Min(amount, max) };
             m_inventory.Add(have);
         }
-        have.m_stack += amount;
         return have;
     }
 
     public int CountItems(string name)
     {
-        ItemDrop.ItemData have = m_inventory.Find(i => i.m_shared.m_name == name);
-        return have != null ? have.m_stack : 0;
+        int n = 0;
+        foreach (ItemDrop.ItemData i in m_inventory)
+            if (i.m_shared.m_name == name) n += i.m_stack;
+        return n;
     }
 
     public void RemoveItem(string name, int amount)
     {
-        ItemDrop.ItemData have = m_inventory.Find(i => i.m_shared.m_name == name);
-        if (have == null) return;
-        have.m_stack -= amount;
-        if (have.m_stack <= 0) m_inventory.Remove(have);
+        foreach (ItemDrop.ItemData i in m_inventory.FindAll(x => x.m_shared.m_name == name))
+        {
+            int n = Mathf.Min(amount, i.m_stack);
+            i.m_stack -= n;
+            amount -= n;
+            if (i.m_stack <= 0) m_inventory.Remove(i);
+        }
     }
+
+    public bool RemoveItem(ItemDrop.ItemData item) { return m_inventory.Remove(item); }
 }
