@@ -275,7 +275,11 @@ namespace CyveNix
             // Albedo textures get mipmaps and icons do not. LoadImage resizes the 2x2 placeholder.
             tex = new Texture2D(2, 2, TextureFormat.RGBA32, !icon);
             tex.name = Path.GetFileNameWithoutExtension(file);
-            ImageConversion.LoadImage(tex, File.ReadAllBytes(path), false);
+            if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path), false))
+            {
+                Plugin.Warn("tool art: can't read " + path);
+                return null;
+            }
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Bilinear;
             // Apply also frees the CPU copy, so the texture cannot be read back afterwards.

@@ -12,6 +12,7 @@ namespace CyveNix
     {
         private static ConfigEntry<string> s_list;
         private static readonly HashSet<string> s_names = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly HashSet<Recipe> s_off = new HashSet<Recipe>();
 
         internal static void Bind(ConfigFile cfg)
         {
@@ -37,18 +38,21 @@ namespace CyveNix
             // is ordinal, so case must match the prefab name exactly.
             foreach (string n in (s_list.Value ?? string.Empty).Split(','))
                 if (n.Trim().Length > 0) s_names.Add(n.Trim());
-            int off = 0;
+            int off = 0, on = 0;
             foreach (Recipe r in db.m_recipes)
             {
                 if (r == null || r.m_item == null) continue;
-                if (!s_names.Contains(r.m_item.gameObject.name)) continue;
+                // A recipe this list switched off and no longer names is switched back on.
+                if (!s_names.Contains(r.m_item.gameObject.name)) { if (s_off.Remove(r)) { r.m_enabled = true; on++; } continue; }
                 // Recipes already switched off are skipped, so only a pass that changes something
                 // logs a note.
                 if (!r.m_enabled) continue;
                 r.m_enabled = false;
+                s_off.Add(r);
                 off++;
             }
             if (off > 0) Plugin.Note("removed recipes: " + off + " switched off (" + string.Join(", ", new List<string>(s_names).ToArray()) + ").");
+            if (on > 0) Plugin.Note("removed recipes: " + on + " switched back on.");
         }
 
         [HarmonyPatch]

@@ -20,9 +20,10 @@ namespace CyveNix
             foreach (MethodInfo method in patchClass.GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly))
             {
                 List<HarmonyMethod> infos = HarmonyMethodExtensions.GetFromMethod(method);
+                // Merge combines class-level and method-level attributes (the method's win), so the
+                // target type may come from either.
+                infos.InsertRange(0, HarmonyMethodExtensions.GetFromType(patchClass));
                 if (infos == null || infos.Count == 0) continue;               // an ordinary helper
-                // Merge combines class-level and method-level attributes, so the target type may
-                // come from either.
                 HarmonyMethod info = HarmonyMethod.Merge(infos);
                 bool prefix = method.GetCustomAttribute<HarmonyPrefix>() != null;
                 bool postfix = method.GetCustomAttribute<HarmonyPostfix>() != null;

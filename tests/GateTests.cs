@@ -93,9 +93,14 @@ namespace CyveNix.Tests
                 Set(host, "PerCraft", "2");
                 Set(host, "Names", "woodwall=Plank Wall");
                 host.Type("wait 150", "use piece_workbench", "give Wood 5", "give Stone 2", "craft Hoe", "craft IronAxe", "pieces Hammer");
+                host.WaitFor("Bog Iron Flux 0/2");
+                Set(host, "RemovedRecipes", "");
+                host.Type("wait 150", "craft Hoe");
                 string log = host.Quit();
                 Assert.Contains("bait: DraravoBaitMeadows hooks Fish1 at 50%.", log);
                 Assert.Contains("removed recipes: 1 switched off (Hoe).", log);
+                Assert.Contains("removed recipes: 1 switched back on.", log);   // off the list, the Hoe is made again
+                Assert.Contains("Crafted Hoe", log);
                 Assert.Contains("bait: 2 recipes set to 5 per craft.", log);
                 Assert.Contains("supply: tier materials needed by 1 modded recipes", log);
                 Assert.Contains("Bog Iron Flux 0/2", log);

@@ -134,7 +134,6 @@ namespace CyveNix.Tests
             string host = Path.GetDirectoryName(HostRun.HostDll());
             File.Copy(Path.Combine(host, "othermods/OtherMods.dll"), Path.Combine(plugins, "OtherMods.dll"));
             File.Copy(typeof(Api).Assembly.Location, Path.Combine(plugins, "CyveNix.dll"));
-            System.Reflection.Assembly.LoadFrom(Path.Combine(host, "0Harmony.dll"));
             UnityEngine.Engine.Args = new[] { "-port", (40000 + Environment.ProcessId % 20000).ToString() };
             BepInEx.Bootstrap.Chainloader.Start(plugins, Path.Combine(root, "config"));
             int changed = 0;

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
 using Xunit;
 
 namespace CyveNix.Tests
@@ -23,6 +26,29 @@ namespace CyveNix.Tests
                     "Signature Powers", "Portals", "Magic", "Creatures", "Farmland", "Supply", "Bait", "Build Menu" })
                     Assert.Contains("[" + section + "]", cfg);
             }
+        }
+
+        // Job 1, hook by hook: a hook may name its target type on the class and the method on itself.
+        [Fact]
+        public void SafePatchTakesTheTargetTypeFromTheClass()
+        {
+            List<string> warnings = new List<string>();
+            Assert.Equal(0, SafePatch.Apply(new Harmony("cyvenix.tests"), typeof(TargetPatches), m => warnings.Add(m)));
+            Assert.Empty(warnings);
+            Assert.Equal(2, Target.Value());
+        }
+
+        public static class Target
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static int Value() { return 1; }
+        }
+
+        [HarmonyPatch(typeof(Target))]
+        static class TargetPatches
+        {
+            [HarmonyPatch("Value"), HarmonyPostfix]
+            static void Value(ref int __result) { __result = 2; }
         }
     }
 }
