@@ -20,7 +20,7 @@ namespace CyveNix.Tests
                 host.Start().Type("devcommands", "clone AxeBronze ThistleAxe Thistle:1 piece_workbench", "craft ThistleAxe",
                     "clone Copper Alloy Silver:1 forge", "clone AxeBronze AlloyAxe Alloy:1 piece_workbench", "craft AlloyAxe",
                     "clone AxeBronze IronSpear Iron:1 forge", "craft IronSpear", "use piece_workbench", "use forge", "use piece_cauldron");
-                string log = host.WaitFor("> use piece_cauldron");
+                string log = host.WaitFor("Using Cauldron");
                 host.Quit();
                 Assert.Contains("ExtraMaterialTiers can't lower built-in materials, ignored for Iron stays 2.", log);
                 Assert.Contains("Recipe: Bronze axe.\nThistle 0/1\n\n<color=#ffb347>Needs the Weaponsmith at level 40 (Mountains tier).", log);

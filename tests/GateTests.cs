@@ -72,7 +72,7 @@ namespace CyveNix.Tests
                 File.WriteAllText(Path.Combine(host.Root, "BepInEx/plugins/tools/tools.json"),
                     "[{\"id\":\"hammer\",\"prefab\":\"Hammer\",\"obj\":\"benches/smith_bench/smith_bench.obj\",\"albedo\":\"benches/smith_bench/smith_bench.png\",\"icon\":\"benches/smith_bench/smith_bench_icon.png\"}]");
                 host.Start().Type("devcommands", "give Copper 2", "give Coal 4", "give Resin 2", "use piece_workbench", "craft VP_MiningT1");
-                string log = host.WaitFor("Recipe: ");
+                string log = host.WaitFor("Missing requirements");
                 host.Quit();
                 Assert.Contains("Supply <- piece_workbench 34", log);
                 Assert.Contains("tool art: 1 tool(s) dressed", log);
