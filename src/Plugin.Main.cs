@@ -127,7 +127,7 @@ namespace CyveNix
             Part("Removed", () => Removed.Bind(Config));
             Part("Magic", () => Magic.Bind(Config));
             Part("Creatures", () => Creatures.Bind(Config));
-            Part("Season2", () => Season2.Bind(Config));
+            Part("Farmland", () => Farmland.Bind(Config));
             Part("Supply", () => Supply.Bind(Config));
             Part("Bait", () => { Bait.Bind(Config); Bait.Register(); });
             Part("Build Menu", () => BuildMenu.Bind(Config));

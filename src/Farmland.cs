@@ -11,10 +11,10 @@ using UnityEngine;
 
 namespace CyveNix
 {
-    // Second pass: planting listed crops costs Fertilizer, crops only go in the ground in their season,
+    // Planting listed crops costs Fertilizer, crops only go in the ground in their season,
     // tames top out at a boss-driven star cap, skill experience slows down at high levels, and chosen
     // foods get configured values.
-    internal static class Season2
+    internal static class Farmland
     {
         internal const string Fertilizer = "VP_Fertilizer";
 
@@ -512,7 +512,7 @@ namespace CyveNix
         // ---- hooks ----
 
         [HarmonyPatch]
-        internal static class Season2Patches
+        internal static class FarmlandPatches
         {
             /// <summary>
             /// It runs last so these values are written after other mods have filled the database.
@@ -522,7 +522,7 @@ namespace CyveNix
             {
                 try
                 {
-                    Season2.ApplyFood();
+                    Farmland.ApplyFood();
                 }
                 catch (Exception e)
                 {
