@@ -51,7 +51,7 @@ namespace CyveNix
     }
 
     // extra action, gated by profession level
-    public sealed class Action2
+    public sealed class ActionSpec
     {
       public string Prof;
       public int Level;
@@ -68,7 +68,7 @@ namespace CyveNix
     /// the same prefab replaces the earlier gate.
     /// </summary>
     internal static readonly Dictionary<string, Plugin.Gate> CustomGates = new Dictionary<string, Plugin.Gate>(StringComparer.Ordinal);
-    internal static readonly List<Action2> Actions = new List<Action2>();
+    internal static readonly List<ActionSpec> Actions = new List<ActionSpec>();
 
     // extra tooltip lines appended to the game tooltip
     private static readonly List<Func<ItemDrop.ItemData, string>> s_tooltips = new List<Func<ItemDrop.ItemData, string>>();
@@ -113,7 +113,7 @@ namespace CyveNix
     public static void AddStatusEffect(StatusEffect se) => s_effects.Add(se);
     public static void AddTooltip(Func<ItemDrop.ItemData, string> line) => s_tooltips.Add(line);
     public static void AddAction(string prof, int level, string label, Func<string> run)
-      => Actions.Add(new Action2 { Prof = Rules.Normalize(prof), Level = level, Label = label, Run = run });
+      => Actions.Add(new ActionSpec { Prof = Rules.Normalize(prof), Level = level, Label = label, Run = run });
 
     // current game day, or 0 while there is no environment manager
     public static int Day() => EnvMan.instance != null ? EnvMan.instance.GetDay() : 0;

@@ -49,7 +49,7 @@ public static class Content
         internal GameObject Go;
     }
 
-    public sealed class Action2
+    public sealed class ActionSpec
     {
         public string Prof;
         public int Level;
@@ -67,7 +67,7 @@ public static class Content
     private static readonly List<StatusEffect> s_effects = new List<StatusEffect>();
     internal static readonly Dictionary<string, Plugin.Gate> CustomGates =
         new Dictionary<string, Plugin.Gate>(StringComparer.Ordinal);
-    internal static readonly List<Action2> Actions = new List<Action2>();
+    internal static readonly List<ActionSpec> Actions = new List<ActionSpec>();
     private static readonly List<Func<ItemDrop.ItemData, string>> s_tooltips =
         new List<Func<ItemDrop.ItemData, string>>();
     private static GameObject s_holder;
@@ -152,7 +152,7 @@ public static class Content
     public static void AddAction(string prof, int level, string label, Func<string> run)
     {
         // An unknown profession is stored as a null Prof.
-        Actions.Add(new Action2
+        Actions.Add(new ActionSpec
         {
             Prof = Rules.Normalize(prof),
             Level = level,
@@ -395,20 +395,20 @@ public static class Content
             string rname = "Recipe_" + r.Item;
             bool exists = db.m_recipes.Exists(x => x != null && x.name == rname);
             if (exists) continue;
-            GameObject sp = FindItem(db, r.Item);
+            GameObject itemPrefab = FindItem(db, r.Item);
             // A recipe whose item is absent from this catalogue is skipped silently.
-            if (sp == null) continue;
+            if (itemPrefab == null) continue;
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = rname;
-            recipe.m_item = sp.GetComponent<ItemDrop>();
+            recipe.m_item = itemPrefab.GetComponent<ItemDrop>();
             recipe.m_amount = r.Amount;
             recipe.m_enabled = true;
             recipe.m_minStationLevel = r.StationLevel;
             recipe.m_resources = Reqs(db, r.Resources, true);
             if (!string.IsNullOrEmpty(r.Station))
             {
-                GameObject got = FindPiece(db, r.Station, out _);
-                recipe.m_craftingStation = got != null ? got.GetComponent<CraftingStation>() : null;
+                GameObject stationPiece = FindPiece(db, r.Station, out _);
+                recipe.m_craftingStation = stationPiece != null ? stationPiece.GetComponent<CraftingStation>() : null;
                 // The recipe is still added, with no crafting station.
                 if (recipe.m_craftingStation == null)
                     Plugin.Warn("content: station " + r.Station + " not found for " + r.Item + ".");

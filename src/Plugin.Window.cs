@@ -226,7 +226,7 @@ namespace CyveNix
             else GUILayout.Label("The perk mod for this profession isn't installed.", s_dim);
 
             // Actions appear only for a chosen profession at or above the action's level.
-            foreach (Content.Action2 a in Content.Actions)
+            foreach (Content.ActionSpec a in Content.Actions)
             {
                 if (a.Prof != prof) continue;
                 if (!mine || lv < a.Level) continue;
