@@ -134,7 +134,7 @@ namespace CyveNix
     [HarmonyPatch]
     internal static class CreaturePatches
     {
-      private static readonly AccessTools.FieldRef<BaseAI, Character> s_char = SafePatch.FieldRef<BaseAI, Character>("m_character", new SafePatch.Logger(Plugin.Warn));
+      private static readonly AccessTools.FieldRef<BaseAI, Character> s_char = SafePatch.FieldRef<BaseAI, Character>("m_character", Plugin.Warn);
 
       [HarmonyPatch(typeof(ZNetScene), "Awake")]
       [HarmonyPostfix]

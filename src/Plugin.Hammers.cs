@@ -70,7 +70,7 @@ namespace CyveNix
                 // Slot 0 is the master table. Biome tiers take slots 1 to 8.
                 Content.AddItem("Hammer", MasterPrefab, "Builder's hammer",
                     "Every modded building piece in one hammer: the Builder's full catalogue, sorted Meadows to Deep North. Pieces still unlock with your Building level.",
-                    new Action<ItemDrop.ItemData.SharedData>(s => OwnTable(s, 0)));
+                    s => OwnTable(s, 0));
                 Content.AddRecipe(MasterPrefab, station, 1, 1, s_masterCost.Value, "Building", s_masterLevel.Value);
                 for (int i = 0; i < 8; i++)
                 {
@@ -79,7 +79,7 @@ namespace CyveNix
                     int tier = i;
                     Content.AddItem("Hammer", BiomePrefab(tier), BiomeNames[tier] + " builder's hammer",
                         "The vanilla pieces plus the Builder's " + BiomeNames[tier] + " pieces only, for a shorter build menu.",
-                        new Action<ItemDrop.ItemData.SharedData>(s => OwnTable(s, tier + 1)));
+                        s => OwnTable(s, tier + 1));
                     Content.AddRecipe(BiomePrefab(tier), station, 1, 1, s_cost[tier].Value, "Building", TierLevelFromConfig(tier));
                 }
             }

@@ -131,7 +131,7 @@ namespace CyveNix
                 }
             }
             if (dressed > 0)
-                Plugin.Note("tool art: " + dressed.ToString() + " tool(s) dressed (" + Dir() + ").");
+                Plugin.Note("tool art: " + dressed + " tool(s) dressed (" + Dir() + ").");
         }
 
         static bool Dress(GameObject item, Entry e)
