@@ -90,12 +90,12 @@ public static class Api
     {
         Action handler = Changed;
         if (handler == null) return;
-        Delegate[] sink;
-        try { sink = handler.GetInvocationList(); }
+        Delegate[] subscribers;
+        try { subscribers = handler.GetInvocationList(); }
         catch (Exception e) { Plugin.Warn("Changed handler list: " + e.Message); return; }
-        for (int i = 0; i < sink.Length; i++)
+        for (int i = 0; i < subscribers.Length; i++)
         {
-            Action one = sink[i] as Action;
+            Action one = subscribers[i] as Action;
             if (one == null) continue;
             try { one.Invoke(); }
             catch (Exception e)

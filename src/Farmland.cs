@@ -225,11 +225,11 @@ namespace CyveNix
                 if (!s_seasonLookup)
                 {
                     s_seasonLookup = true;
-                    var cls = AccessTools.TypeByName("Seasons.Seasons");
-                    s_stateField = cls != null ? AccessTools.Field(cls, "seasonState") : null;
-                    var staten = AccessTools.TypeByName("Seasons.SeasonState");
-                    s_currentSeason = staten != null
-                        ? AccessTools.Method(staten, "GetCurrentSeason", null, null) : null;
+                    var seasonsType = AccessTools.TypeByName("Seasons.Seasons");
+                    s_stateField = seasonsType != null ? AccessTools.Field(seasonsType, "seasonState") : null;
+                    var stateType = AccessTools.TypeByName("Seasons.SeasonState");
+                    s_currentSeason = stateType != null
+                        ? AccessTools.Method(stateType, "GetCurrentSeason", null, null) : null;
                 }
                 var state = s_stateField != null ? s_stateField.GetValue(null) : null;
                 // The fields are looked up once only. If the Seasons types are absent, this keeps
@@ -441,14 +441,14 @@ namespace CyveNix
                 foreach (var part in key.Split(','))
                 {
                     var halves = part.Split(':');
-                    float level2, mult;
+                    float pointLevel, mult;
                     if (halves.Length != 2 || !float.TryParse(halves[0].Trim(),
-                            NumberStyles.Float, CultureInfo.InvariantCulture, out level2)
+                            NumberStyles.Float, CultureInfo.InvariantCulture, out pointLevel)
                         || !float.TryParse(halves[1].Trim(),
                             NumberStyles.Float, CultureInfo.InvariantCulture, out mult)) continue;
                     // Negative multipliers become 0. Points are sorted by level, so they may be
                     // written in any order.
-                    s_curve.Add(new KeyValuePair<float, float>(level2, Mathf.Max(0f, mult)));
+                    s_curve.Add(new KeyValuePair<float, float>(pointLevel, Mathf.Max(0f, mult)));
                 }
                 s_curve.Sort((a, b) => a.Key.CompareTo(b.Key));
             }

@@ -193,13 +193,13 @@ namespace CyveNix
             if (r != null && r.m_craftingStation != null && InList(s_sailStations, r.m_craftingStation.gameObject.name) && s.m_itemType != ItemDrop.ItemData.ItemType.Ammo && s.m_itemType != ItemDrop.ItemData.ItemType.AmmoNonEquipable)
                 return "Sailing";
 
-            string pfab = r != null && r.m_item != null ? r.m_item.gameObject.name : "";
+            string prefab = r != null && r.m_item != null ? r.m_item.gameObject.name : "";
             // These are substring matches ignoring case, so any prefab name containing these words
             // matches.
-            if (pfab.IndexOf("Bait", StringComparison.OrdinalIgnoreCase) >= 0 || pfab.IndexOf("Lure", StringComparison.OrdinalIgnoreCase) >= 0 || pfab.IndexOf("FishingRod", StringComparison.OrdinalIgnoreCase) >= 0) return "Fishing";
-            if (pfab.IndexOf("Saddle", StringComparison.OrdinalIgnoreCase) >= 0 || pfab.IndexOf("HorseArmor", StringComparison.OrdinalIgnoreCase) >= 0) return "Ranching";
-            // pfab can only contain "Bomb" when r is set, so r is not null here.
-            if (pfab.IndexOf("Bomb", StringComparison.OrdinalIgnoreCase) >= 0 && r.m_craftingStation != null && r.m_craftingStation.gameObject.name.IndexOf("cauldron", StringComparison.OrdinalIgnoreCase) >= 0) return "Jewelcrafting";
+            if (prefab.IndexOf("Bait", StringComparison.OrdinalIgnoreCase) >= 0 || prefab.IndexOf("Lure", StringComparison.OrdinalIgnoreCase) >= 0 || prefab.IndexOf("FishingRod", StringComparison.OrdinalIgnoreCase) >= 0) return "Fishing";
+            if (prefab.IndexOf("Saddle", StringComparison.OrdinalIgnoreCase) >= 0 || prefab.IndexOf("HorseArmor", StringComparison.OrdinalIgnoreCase) >= 0) return "Ranching";
+            // prefab can only contain "Bomb" when r is set, so r is not null here.
+            if (prefab.IndexOf("Bomb", StringComparison.OrdinalIgnoreCase) >= 0 && r.m_craftingStation != null && r.m_craftingStation.gameObject.name.IndexOf("cauldron", StringComparison.OrdinalIgnoreCase) >= 0) return "Jewelcrafting";
 
             bool magic = s.m_skillType == Skills.SkillType.ElementalMagic || s.m_skillType == Skills.SkillType.BloodMagic;
             switch (s.m_itemType)
@@ -241,18 +241,18 @@ namespace CyveNix
             // No gate exists before the ObjectDB snapshot or while gates are switched off.
             if (r == null || r.m_item == null || s_vanillaItems == null || !s_gatesOn.Value) return null;
             string name = r.m_item.gameObject.name;
-            Gate fixedD;
+            Gate gate;
             // committed in the data, so it wins over anything the text rules would otherwise say
-            if (Content.CustomGates.TryGetValue(name, out fixedD)) return fixedD;
+            if (Content.CustomGates.TryGetValue(name, out gate)) return gate;
             // The cache also holds null, meaning the item has no gate.
-            if (s_itemGates.TryGetValue(name, out fixedD)) return fixedD;
+            if (s_itemGates.TryGetValue(name, out gate)) return gate;
 
             LoadRules();
             // Overrides are cached as well, including null for "open".
-            if (s_overrides.TryGetValue(name, out fixedD)) { s_itemGates[name] = fixedD; return fixedD; }
+            if (s_overrides.TryGetValue(name, out gate)) { s_itemGates[name] = gate; return gate; }
 
             // Only items that vanilla does not ship get a gate from their type and material tier.
-            fixedD = null;
+            gate = null;
             // Vanilla items always end up with a null gate.
             if (!s_vanillaItems.Contains(name))
             {
@@ -262,12 +262,12 @@ namespace CyveNix
                     int crafted = TierOf(r.m_resources, 0);
                     // crafted stays within 0..7, so it indexes s_levels safely. For example, tier
                     // 3 with levels 10,20,30,40,... requires level 40.
-                    fixedD = new Gate { Prof = prof, Level = s_levels[crafted], Why = "tier " + crafted, Tier = crafted };
+                    gate = new Gate { Prof = prof, Level = s_levels[crafted], Why = "tier " + crafted, Tier = crafted };
                 }
             }
 
-            s_itemGates[name] = fixedD;
-            return fixedD;
+            s_itemGates[name] = gate;
+            return gate;
         }
 
         // True when the piece or any of its children carries a Ship component.
@@ -283,8 +283,8 @@ namespace CyveNix
         {
             if (prefab == null || s_stationRules == null || !s_gatesOn.Value) return null;
             // A profession bench rule wins over the configured station rules.
-            Gate fixedD = ProfessionBenches.RuleFor(prefab);
-            if (fixedD != null) return fixedD;
+            Gate gate = ProfessionBenches.RuleFor(prefab);
+            if (gate != null) return gate;
             // Parsed rules stay cached until ResetGateCache sets s_stations to null.
             if (s_stations == null)
             {

@@ -23,7 +23,7 @@ namespace CyveNix
                 // Merge combines class-level and method-level attributes (the method's win), so the
                 // target type may come from either.
                 infos.InsertRange(0, HarmonyMethodExtensions.GetFromType(patchClass));
-                if (infos == null || infos.Count == 0) continue;               // an ordinary helper
+                if (infos.Count == 0) continue;               // an ordinary helper
                 HarmonyMethod info = HarmonyMethod.Merge(infos);
                 bool prefix = method.GetCustomAttribute<HarmonyPrefix>() != null;
                 bool postfix = method.GetCustomAttribute<HarmonyPostfix>() != null;
@@ -41,10 +41,10 @@ namespace CyveNix
                     PatchProcessor processor = harmony.CreateProcessor(original);
                     // Priority and ordering are copied from the attributes, so for example
                     // Priority.Last is kept.
-                    HarmonyMethod pre = new HarmonyMethod(method) { priority = info.priority, before = info.before, after = info.after };
-                    if (prefix) processor.AddPrefix(pre);
-                    if (postfix) processor.AddPostfix(pre);
-                    if (finalizer) processor.AddFinalizer(pre);
+                    HarmonyMethod patch = new HarmonyMethod(method) { priority = info.priority, before = info.before, after = info.after };
+                    if (prefix) processor.AddPrefix(patch);
+                    if (postfix) processor.AddPostfix(patch);
+                    if (finalizer) processor.AddFinalizer(patch);
                     // Patching happens inside the try, so an exception here turns off only this
                     // hook.
                     processor.Patch();

@@ -76,16 +76,16 @@ namespace CyveNix
                 if (last != null)
                 {
                     string when;
-                    var A = Parse(last, out when);
-                    var B = Parse(now, out _);
+                    var previous = Parse(last, out when);
+                    var current = Parse(now, out _);
                     var drops = new List<string>();
-                    foreach (var kv in A)
+                    foreach (var kv in previous)
                     {
-                        float b2;
+                        float level;
                         // Only skills present in both snapshots are compared, and only a fall of
                         // more than 8 levels counts, e.g. 45.5 to 37 warns but 45 to 37 does not.
-                        if (B.TryGetValue(kv.Key, out b2) && kv.Value - b2 > DropWarn)
-                            drops.Add(Name(kv.Key) + " " + kv.Value.ToString("0.#", Inv) + " -> " + b2.ToString("0.#", Inv));
+                        if (current.TryGetValue(kv.Key, out level) && kv.Value - level > DropWarn)
+                            drops.Add(Name(kv.Key) + " " + kv.Value.ToString("0.#", Inv) + " -> " + level.ToString("0.#", Inv));
                     }
                     if (drops.Count > 0)
                     {

@@ -206,13 +206,13 @@ namespace CyveNix
             // through Refresh, which works on the prefab names set here.
             if (s_registered) return;
             s_registered = true;
-            foreach (Line prof in Lines)
+            foreach (Line line in Lines)
                 for (int i = 0; i < 8; ++i)
                 {
-                    if (prof.Prefab[i] == null) continue;
-                    string p = Rules.Title(prof.Prof).ToLowerInvariant();
-                    Content.AddItem(prof.Base[i], prof.Prefab[i], prof.Name[i],
-                        TierNames[i] + " tier material. " + Describe(prof.Prof) + " Only " + Article(p) + " " + p + " of that tier can make it.",
+                    if (line.Prefab[i] == null) continue;
+                    string p = Rules.Title(line.Prof).ToLowerInvariant();
+                    Content.AddItem(line.Base[i], line.Prefab[i], line.Name[i],
+                        TierNames[i] + " tier material. " + Describe(line.Prof) + " Only " + Article(p) + " " + p + " of that tier can make it.",
                         delegate(ItemDrop.ItemData.SharedData s)
                         {
                             s.m_weight = 0.3f;
@@ -221,7 +221,7 @@ namespace CyveNix
                             s.m_itemType = ItemDrop.ItemData.ItemType.Material;
                         });
                     // The recipe yields at least 1 and unlocks at the tier's profession level.
-                    Content.AddRecipe(prof.Prefab[i], s_station.Value, 1, Math.Max(1, s_amount.Value), prof.Recipe[i], prof.Prof, Plugin.TierLevelFromConfig(i));
+                    Content.AddRecipe(line.Prefab[i], s_station.Value, 1, Math.Max(1, s_amount.Value), line.Recipe[i], line.Prof, Plugin.TierLevelFromConfig(i));
                 }
         }
 
@@ -254,25 +254,25 @@ namespace CyveNix
                 // Amount is clamped to at least 1, the same as at registration.
                 int n = Math.Max(1, s_amount.Value);
                 int touched = 0;
-                foreach (Line prof in Lines)
+                foreach (Line line in Lines)
                     for (int i = 0; i < 8; ++i)
                     {
-                        if (prof.Prefab[i] == null) continue;
+                        if (line.Prefab[i] == null) continue;
                         Plugin.Gate g;
                         // Keeps the gate's unlock level in step with changed Tier Gates settings.
-                        if (Content.CustomGates.TryGetValue(prof.Prefab[i], out g) && g != null) g.Level = Plugin.TierLevelFromConfig(i);
-                        Content.UpdateRecipeSpec(prof.Prefab[i], n, prof.Recipe[i]);
+                        if (Content.CustomGates.TryGetValue(line.Prefab[i], out g) && g != null) g.Level = Plugin.TierLevelFromConfig(i);
+                        Content.UpdateRecipeSpec(line.Prefab[i], n, line.Recipe[i]);
                         if (db == null || db.m_recipes == null) continue;
                         foreach (Recipe r in db.m_recipes)
                         {
                             // Recipes are found by name, e.g. "Recipe_VP_MiningT2". Every match is
                             // updated and counted.
-                            if (r == null || r.name != "Recipe_" + prof.Prefab[i]) continue;
+                            if (r == null || r.name != "Recipe_" + line.Prefab[i]) continue;
                             // Switching the feature off disables the recipes but keeps them in the
                             // database.
                             r.m_enabled = s_on.Value;
                             r.m_amount = n;
-                            Piece.Requirement[] reqs = Content.Reqs(db, prof.Recipe[i], true);
+                            Piece.Requirement[] reqs = Content.Reqs(db, line.Recipe[i], true);
                             // An empty requirement list keeps the recipe's previous resources
                             // instead of replacing them with nothing.
                             if (reqs.Length > 0) r.m_resources = reqs;
@@ -294,9 +294,9 @@ namespace CyveNix
 
         internal static IEnumerable<string> AllPrefabs()
         {
-            foreach (Line prof in Lines)
+            foreach (Line line in Lines)
                 for (int i = 0; i < 8; ++i)
-                    if (prof.Prefab[i] != null) yield return prof.Prefab[i];
+                    if (line.Prefab[i] != null) yield return line.Prefab[i];
         }
 
         private static string PrefabOf(string prof, int tier)
@@ -377,8 +377,8 @@ namespace CyveNix
             if (total < s_pieceMin.Value || wood == 0 && rock == 0) return;
             // A tie between wood and rock goes to the Lumberjack.
             string who = rock > wood ? "Mining" : "Lumberjacking";
-            string key2 = PrefabOf(who, tier);
-            if (key2 != null && s_piecePer.Value > 0) want[key2] = new[] { s_piecePer.Value, 0 };
+            string dominant = PrefabOf(who, tier);
+            if (dominant != null && s_piecePer.Value > 0) want[dominant] = new[] { s_piecePer.Value, 0 };
             int both = Math.Min(wood, rock); // the lighter part, whichever it is
             // Worked example with PieceBothLinesMin 20: wood 14, rock 8, total 22 gives 8*3 = 24
             // >= 22, so both lines are needed. Wood 16, rock 6, total 22 gives 18 < 22, so only
