@@ -116,20 +116,8 @@ namespace CyveNix
         // The level of a tier as TierLevels reads now (the same 6/7/8 rules as LoadRules).
         internal static int TierLevelFromConfig(int tier)
         {
-            int[] levels = s_levels;
-            if (s_tierLevels != null)
-            {
-                List<int> read = new List<int>();
-                foreach (string p in (s_tierLevels.Value ?? string.Empty).Split(','))
-                {
-                    int v;
-                    if (int.TryParse(p.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) read.Add(v);
-                }
-                if (read.Count == 6) read.Insert(0, 10);
-                if (read.Count == 7) read.Add(85);
-                if (read.Count == 8) levels = read.ToArray();
-            }
-            return levels[Mathf.Clamp(tier, 0, 7)];
+            int[] levels = s_tierLevels != null ? ParseTierLevels(s_tierLevels.Value ?? string.Empty) : null;
+            return (levels ?? s_levels)[Mathf.Clamp(tier, 0, 7)];
         }
 
         // The highest tier whose level the given level reaches; 0 below the first.

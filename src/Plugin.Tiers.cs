@@ -52,19 +52,9 @@ namespace CyveNix
             // Rules are parsed once until ResetGateCache clears s_overrides.
             if (s_overrides != null) return;
 
-            // Ordered low-tier-first. Six numbers get 10 in front, seven get 85 at the end.
-            List<int> levels = new List<int>();
-            foreach (string p in s_tierLevels.Value.Split(','))
-            {
-                int v;
-                if (int.TryParse(p.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) levels.Add(v);
-            }
-            // The six-number case falls through to the seven-number case. For example,
-            // "20,30,40,50,60,70" becomes 10,20,...,70,85. Any count other than six, seven or
-            // eight leaves s_levels as it was.
-            if (levels.Count == 6) levels.Insert(0, 10);
-            if (levels.Count == 7) levels.Add(85);
-            if (levels.Count == 8) s_levels = levels.ToArray();
+            // Any count other than six, seven or eight leaves s_levels as it was.
+            int[] read = ParseTierLevels(s_tierLevels.Value);
+            if (read != null) s_levels = read;
 
             s_matTier.Clear();
             List<string> conflicts = new List<string>();
@@ -112,6 +102,23 @@ namespace CyveNix
                 if (prof != null && int.TryParse(val.Substring(colon + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out n))
                     s_overrides[item] = new Gate { Prof = prof, Level = n, Why = "override" };
             }
+        }
+
+        // Ordered low-tier-first. Six numbers get 10 in front, seven get 85 at the end; null for
+        // any other count.
+        private static int[] ParseTierLevels(string text)
+        {
+            List<int> levels = new List<int>();
+            foreach (string p in text.Split(','))
+            {
+                int v;
+                if (int.TryParse(p.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) levels.Add(v);
+            }
+            // The six-number case falls through to the seven-number case. For example,
+            // "20,30,40,50,60,70" becomes 10,20,...,70,85.
+            if (levels.Count == 6) levels.Insert(0, 10);
+            if (levels.Count == 7) levels.Add(85);
+            return levels.Count == 8 ? levels.ToArray() : null;
         }
 
         // Drops the parsed rules and every cached gate so they are rebuilt from the current config.
